@@ -11,15 +11,12 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 
-using DevExpress.Utils.Extensions.Helpers;
 using GraphQL;
 using GraphQL.Client.Serializer.Newtonsoft;
 using GraphQL.Client.Http;
-using GraphQL.Client.Abstractions.Websocket;
 using System.Windows.Forms;
-using DevExpress.XtraEditors.Repository;
 using Microsoft.SqlServer.Server;
-using static xmltoShopify.model;
+using xmltoShopify.model;
 
 namespace xmltoShopify
 {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using GraphQL;
 using GraphQL.Client.Http;
-using GraphQL.Client.Abstractions;
 using System.Net.Http;
 
 

@@ -9,8 +9,6 @@ using System.Net.Http;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Security.Policy;
 using System.Threading.Tasks;
-using xmltoShopify.v01_objects.CoreClasses;
-using xmltoShopify.v01_objects.InterfaceClasses;
 
 
 namespace xmltoShopify

@@ -10,8 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using GraphQL;
-using GraphQL.Client.Abstractions;
-using GraphQL.Utilities;
 using System.Net.Http;
 using GraphQL.Client.Http;
 using Newtonsoft.Json.Converters;

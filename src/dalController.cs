@@ -17,13 +17,11 @@ namespace xmltoShopify
     /// Every method reports its result through cs_metodDonen and never throws: durum tells callers
     /// whether deger holds the result or an error message string.
     /// </summary>
-    public class dalController
+    public partial class dalController
     {
         public static cs_parametre csParametre;
         public string endpoint;
         public static GraphQLHttpClient graphQLClient;
-
-        public static string variantType;
 
         /// <summary>
         /// Downloads and deserializes the product feed; on any failure durum is false and deger
