@@ -1,19 +1,45 @@
+using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace xmltoShopify.Tests
 {
     /// <summary>
-    /// Test ortamı: XML beslemelerini 127.0.0.1 üzerinde sunan küçük bir HttpListener.
+    /// Test ortamı: XML beslemelerini 127.0.0.1 üzerinde sunan küçük bir HttpListener ve yeni bir
+    /// veritabanı dosyası üzerinde SQL Server yerine geçen sunucu.
     /// </summary>
     static class Ortam
     {
         public static readonly Dictionary<string, string> Dosyalar = new Dictionary<string, string>();
         public static readonly string XmlAdres = XmlSunucuBaslat();
+
+        static Ortam()
+        {
+            int port = BosPort();
+            string dosya = Path.Combine(Path.GetTempPath(), "xmltoShopify-" + Guid.NewGuid() + ".db");
+            SqlServer.Program.Start(dosya, port);
+            Properties.Settings.Default["baglanti"] = "Data Source=127.0.0.1," + port + ";Initial Catalog=dalledor;User ID=sa;Password=dalledor";
+        }
+
+        /// <summary>
+        /// Veritabanında bir komut çalıştırır ve ilk sütunun değerini verir.
+        /// </summary>
+        public static object Sql(string komut)
+        {
+            using (var baglanti = new SqlConnection(Properties.Settings.Default.baglanti))
+            {
+                baglanti.Open();
+                return new SqlCommand(komut, baglanti).ExecuteScalar();
+            }
+        }
 
         public static int BosPort()
         {
