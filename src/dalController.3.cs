@@ -60,13 +60,13 @@ mutation productVariantsBulkCreate($productId: ID!, $variants: [ProductVariantsB
                 // options are sent.
                 if (variantType == "RenkBeden")
                 {
-                    optionValues.Add(new { name = "Color", value = _csDalledorShopifyUrun.renkAciklama });
-                    optionValues.Add(new { name = "Size", value = _csDalledorShopifyUrun.bedenKodu });
+                    optionValues.Add(new { optionName = "Color", name = _csDalledorShopifyUrun.renkAciklama });
+                    optionValues.Add(new { optionName = "Size", name = _csDalledorShopifyUrun.bedenKodu });
                 }
 
                 if (variantType == "Beden")
                 {
-                    optionValues.Add(new { name = "Size", value = _csDalledorShopifyUrun.bedenKodu });
+                    optionValues.Add(new { optionName = "Size", name = _csDalledorShopifyUrun.bedenKodu });
                 }
 
                 variant.optionValues = optionValues;
@@ -161,12 +161,12 @@ mutation productVariantsBulkUpdate($productId: ID!, $variants: [ProductVariantsB
                 var optionValues = new List<object>();
                 if (variantType == "RenkBeden")
                 {
-                    optionValues.Add(new { name = "Color", value = _csDalledorShopifyUrun.renkAciklama });
-                    optionValues.Add(new { name = "Size", value = _csDalledorShopifyUrun.bedenKodu });
+                    optionValues.Add(new { optionName = "Color", name = _csDalledorShopifyUrun.renkAciklama });
+                    optionValues.Add(new { optionName = "Size", name = _csDalledorShopifyUrun.bedenKodu });
                 }
                 else if (variantType == "Beden")
                 {
-                    optionValues.Add(new { name = "Size", value = _csDalledorShopifyUrun.bedenKodu });
+                    optionValues.Add(new { optionName = "Size", name = _csDalledorShopifyUrun.bedenKodu });
                 }
 
                 // The id picks which variant of the product is changed; without it the update has

@@ -73,10 +73,10 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
 
 
                 var response = await graphQLClient.SendMutationAsync<dynamic>(request);
-                var errors = response.Data?.userErrors;
+                var errors = response.Data?.inventorySetQuantities?.userErrors;
 
                 string hata = "";
-                if (errors != null && errors.count > 0)
+                if (errors != null && errors.Count > 0)
                 {
                     foreach (var error in errors)
                     {
@@ -84,8 +84,8 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                     }
                 }
 
-                // Success is reported whenever the request completes without an exception.
-                md.durum = true; md.deger = null;
+                // A change the store rejects is reported as a failure with its userErrors text.
+                md.durum = hata == ""; md.deger = md.durum ? null : hata;
                 return md;
             }
             catch (Exception ex)

@@ -161,7 +161,7 @@ query{
                 // If the response has no publications data, this is null and Select throws. The
                 // catch block then reports durum false.
                 IEnumerable<dynamic> listpublications = responsePublication.Data?.publications?.edges as IEnumerable<dynamic>;
-                producPublications = listpublications.Select(x => new { id = x.node.id }).ToArray();
+                producPublications = listpublications.Select(x => new { publicationId = x.node.id }).ToArray();
 
                 request = new GraphQLRequest(@"
 mutation productPublish($input: ProductPublishInput!) {

@@ -7,19 +7,24 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using GraphQL;
+using xmltoShopify.model;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace xmltoShopify.Tests
 {
     /// <summary>
-    /// Test ortamı: XML beslemelerini 127.0.0.1 üzerinde sunan küçük bir HttpListener ve yeni bir
-    /// veritabanı dosyası üzerinde SQL Server yerine geçen sunucu.
+    /// Test ortamı: XML beslemelerini 127.0.0.1 üzerinde sunan küçük bir HttpListener, yeni bir
+    /// veritabanı dosyası üzerinde SQL Server yerine geçen sunucu ve mağaza yerine geçen sunucu.
     /// </summary>
     static class Ortam
     {
         public static readonly Dictionary<string, string> Dosyalar = new Dictionary<string, string>();
         public static readonly string XmlAdres = XmlSunucuBaslat();
+        public const string Anahtar = "test-anahtar";
+        public static readonly Shopify.Store Magaza;
 
         static Ortam()
         {
@@ -27,6 +32,28 @@ namespace xmltoShopify.Tests
             string dosya = Path.Combine(Path.GetTempPath(), "xmltoShopify-" + Guid.NewGuid() + ".db");
             SqlServer.Program.Start(dosya, port);
             Properties.Settings.Default["baglanti"] = "Data Source=127.0.0.1," + port + ";Initial Catalog=dalledor;User ID=sa;Password=dalledor";
+            port = BosPort();
+            Magaza = Shopify.Program.Start(port, Anahtar);
+            Environment.SetEnvironmentVariable("GRAPHQL_ENDPOINT", "http://127.0.0.1:" + port + "/admin/api/2025-04/graphql.json");
+        }
+
+        /// <summary>
+        /// Mağaza ayarlarını veritabanına kaydeder ve program gibi yükler; mağaza istemcisi bunlarla kurulur.
+        /// </summary>
+        public static void MagazaAyarla(string anahtar = Anahtar, string urunXml = "", string resimXml = "")
+        {
+            var dal = new dalController();
+            var kayit = dal.parametreKaydetDb(new cs_parametre { shopifyStoreDomain = "test", shopifyAccessToken = anahtar, graphQlVersion = "2025-04", productXmlLink = urunXml, productImageXmlLink = resimXml, productLocationId = (string)Magaza.Locations[0]["id"] });
+            Assert.True(kayit.durum && dal.parametreGetirDb().durum, kayit.deger as string);
+        }
+
+        /// <summary>
+        /// Bir mağaza çağrısının cevabındaki Data; çağrı başarısızsa test düşer.
+        /// </summary>
+        public static dynamic Veri(cs_metodDonen md)
+        {
+            Assert.True(md.durum, md.deger as string);
+            return ((GraphQLResponse<dynamic>)md.deger).Data;
         }
 
         /// <summary>
