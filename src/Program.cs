@@ -13,7 +13,7 @@ namespace xmltoShopify
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new Form());
+            Application.Run(new frmMain());
         }
     }
 }
