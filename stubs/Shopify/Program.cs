@@ -300,7 +300,10 @@ namespace Shopify
                 if (input.ContainsKey(key)) variant[key] = input[key] == null ? null : Convert.ToDecimal(input[key], CultureInfo.InvariantCulture).ToString("0.00", CultureInfo.InvariantCulture);
             if (input.ContainsKey("barcode")) variant["barcode"] = input["barcode"];
             if (input.TryGetValue("inventoryItem", out object item) && item is Obj itemInput)
-                foreach (var kv in itemInput) ((Obj)variant["inventoryItem"])[kv.Key] = variant[kv.Key] = kv.Value;
+            {
+                foreach (var kv in itemInput) ((Obj)variant["inventoryItem"])[kv.Key] = kv.Value;
+                if (itemInput.ContainsKey("sku")) variant["sku"] = itemInput["sku"];
+            }
             return null;
         }
 
