@@ -78,8 +78,8 @@ namespace xmltoShopify
 
                     // Option names and values are compared without regard to case. The option
                     // names must be "color" and "size".
-                    bool hasColor = options.Any(o => o.name.ToLower().ToString() == "color" && o.value.ToLower().ToString() == _color.ToLower());
-                    bool hasSize = options.Any(o => o.name.ToLower().ToString() == "size" && o.value.ToLower().ToString() == _size.ToLower());
+                    bool hasColor = options.Any(o => o.name.ToString().ToLower() == "color" && o.value.ToString().ToLower() == _color.ToLower());
+                    bool hasSize = options.Any(o => o.name.ToString().ToLower() == "size" && o.value.ToString().ToLower() == _size.ToLower());
 
                     if (hasColor && hasSize)
                     {
