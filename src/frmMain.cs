@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using GraphQL;
+using Newtonsoft.Json.Linq;
 using xmltoShopify.model;
 
 namespace xmltoShopify
@@ -260,9 +261,9 @@ namespace xmltoShopify
             if (!md.durum) return md.deger?.ToString();
             var response = md.deger as GraphQLResponse<dynamic>;
             if (response?.Errors != null) return string.Join("\n", response.Errors.Select(e => e.Message));
-            var sonuc = (alan == null ? md.deger : ((IDictionary<string, object>)response.Data)[alan]) as IDictionary<string, object>;
-            var userErrors = sonuc != null && sonuc.TryGetValue("userErrors", out object hatalar) ? (List<object>)hatalar : null;
-            return userErrors?.Count > 0 ? string.Join("\n", userErrors.Select(x => (string)((dynamic)x).message)) : null;
+            var sonuc = (alan == null ? md.deger : response.Data[alan]) as JObject;
+            var userErrors = sonuc?["userErrors"] as JArray;
+            return userErrors?.Count > 0 ? string.Join("\n", userErrors.Select(x => (string)x["message"])) : null;
         }
     }
 }

@@ -1,14 +1,12 @@
 // Stand-in for the GraphQL.Client packages (GraphQL.Client, GraphQL.Client.Serializer.Newtonsoft),
 // which the NuGet registry here does not serve: only the members xmltoShopify calls.
 using System;
-using System.Dynamic;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using GraphQL.Client.Serializer.Newtonsoft;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 
 namespace GraphQL
@@ -72,12 +70,10 @@ namespace GraphQL.Client.Http
             var answer = await HttpClient.PostAsync(endpoint, new StringContent(body, Encoding.UTF8, "application/json"), cancellationToken);
             answer.EnsureSuccessStatusCode();
             JObject json = JObject.Parse(await answer.Content.ReadAsStringAsync());
-            // Data is built from ExpandoObject, List<object> and plain values, so callers read it
-            // dynamically as strings and lists.
-            object data = json["data"] is JObject d ? JsonConvert.DeserializeObject<ExpandoObject>(d.ToString(), new ExpandoObjectConverter()) : null;
+            // Data is read with Newtonsoft.Json as T; for dynamic it is a JObject of JSON tokens.
             return new GraphQLResponse<T>
             {
-                Data = (T)data,
+                Data = json["data"] is JObject d ? d.ToObject<T>() : default,
                 Errors = json["errors"]?.ToObject<GraphQLError[]>()
             };
         }

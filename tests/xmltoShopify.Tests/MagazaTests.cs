@@ -50,7 +50,7 @@ namespace xmltoShopify.Tests
             var basliksiz = Ortam.Veri(await dal.productCreate("", "", "", "Salomon", "7", null, "42", "1")).productCreate.userErrors;
 
             Assert.Equal(1, bulunan.Count);
-            Assert.Equal(id, bulunan[0].node.id);
+            Assert.Equal(id, (string)bulunan[0].node.id);
             Assert.Equal("42", Varyant(id, 0)["title"]);
             Assert.Empty(guncelle.userErrors);
             Assert.Equal(("Trail Ayakkabı GTX", "8", "ACTIVE"), ((string)Urun(id)["title"], (string)Urun(id)["productType"], (string)durum.product.status));
@@ -93,7 +93,7 @@ namespace xmltoShopify.Tests
                 cs_metodDonen yok = await dal.productVariantControlWithColorSize(id, "Beyaz", "M");
 
                 Assert.True(bulunan.durum && bulunan.isKayitVar, bulunan.deger as string);
-                Assert.Equal("3001", ((dynamic)bulunan.deger).barcode);
+                Assert.Equal("3001", (string)((dynamic)bulunan.deger).barcode);
                 Assert.True(yok.durum);
                 Assert.False(yok.isKayitVar);
             }
@@ -158,7 +158,7 @@ namespace xmltoShopify.Tests
 
             Assert.True(yok.durum && !yok.isKayitVar);
             Assert.True(bulunan.isKayitVar);
-            Assert.Equal(koleksiyon, Ortam.Veri(bulunan).collections.edges[0].node.id);
+            Assert.Equal(koleksiyon, (string)Ortam.Veri(bulunan).collections.edges[0].node.id);
             Assert.Empty(ekle.userErrors);
             Assert.Equal(new object[] { id }, Ortam.Magaza.Collections.First(k => (string)k["id"] == koleksiyon)["products"]);
         }
