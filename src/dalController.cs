@@ -152,9 +152,8 @@ query {
             {
                 using (SqlConnection baglanti = new SqlConnection(Properties.Settings.Default.baglanti))
                 {
-                    // The update has no WHERE clause, so every row in the table is overwritten,
-                    // and if the table is empty nothing is stored while the method still reports
-                    // success.
+                    // The update has no WHERE clause, so every row in the table is overwritten;
+                    // if the table is empty, the row is inserted instead.
                     SqlCommand cmd = new SqlCommand(@"
 update dalledor_shopify_parametre set 
 shopifyStoreDomain=@shopifyStoreDomain,
@@ -173,7 +172,11 @@ productLocationId=@productLocationId
                     // ExecuteNonQuery throw, which is returned as a failure message.
                     cmd.Parameters.AddWithValue("@productLocationId", _csParametre.productLocationId);
                     baglanti.Open();
-                    cmd.ExecuteNonQuery();
+                    if (cmd.ExecuteNonQuery() == 0)
+                    {
+                        cmd.CommandText = "insert into dalledor_shopify_parametre (shopifyStoreDomain, shopifyAccessToken, graphQlVersion, productXmlLink, productImageXmlLink, productLocationId) values (@shopifyStoreDomain, @shopifyAccessToken, @graphQlVersion, @productXmlLink, @productImageXmlLink, @productLocationId)";
+                        cmd.ExecuteNonQuery();
+                    }
                     baglanti.Close();
                     md.durum = true;
                     md.deger = "Parametreler kaydedildi.";

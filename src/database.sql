@@ -8,7 +8,7 @@ create table dalledor_shopify_parametre (
     productLocationId nvarchar(200)
 );
 
--- parametreKaydetDb satırı WHERE olmadan günceller; bu satır olmadan hiçbir şey kaydedilmez.
+-- Parametrelerin tek satırı; parametreKaydetDb onu WHERE olmadan günceller.
 insert into dalledor_shopify_parametre values ('', '', '', '', '', '');
 
 -- Sütun sırası, dalledor_shopify_urun_kaydetGuncelle'nin sütun listesiz insert'indeki sıradır.

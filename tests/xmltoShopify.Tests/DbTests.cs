@@ -42,6 +42,18 @@ namespace xmltoShopify.Tests
         }
 
         [Fact]
+        public void ParametreSatiriYoksaKaydedilir()
+        {
+            Ortam.Sql("delete from dalledor_shopify_parametre");
+
+            cs_metodDonen kayit = dal.parametreKaydetDb(new cs_parametre { shopifyStoreDomain = "magaza", shopifyAccessToken = "anahtar", graphQlVersion = "2025-04", productXmlLink = "", productImageXmlLink = "", productLocationId = "" });
+
+            Assert.True(kayit.durum, kayit.deger as string);
+            Assert.Equal(1.0, Ortam.Sql("select count(*) from dalledor_shopify_parametre"));
+            Assert.Equal("magaza", ((cs_parametre)dal.parametreGetirDb().deger).shopifyStoreDomain);
+        }
+
+        [Fact]
         public void LokasyonsuzParametreKaydedilmez()
         {
             cs_metodDonen md = dal.parametreKaydetDb(new cs_parametre { shopifyStoreDomain = "magaza", shopifyAccessToken = "", graphQlVersion = "", productXmlLink = "", productImageXmlLink = "" });
