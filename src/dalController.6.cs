@@ -155,6 +155,7 @@ query{
                     string hata = "";
                     foreach (GraphQLError error in responsePublication.Errors)
                         hata += error.Message + "\n";
+                    md.deger = hata;
                     return md;
                 }
                 dynamic producPublications = new ExpandoObject();
@@ -190,13 +191,15 @@ mutation productPublish($input: ProductPublishInput!) {
                 request.Variables = variables;
                 GraphQLResponse<dynamic> response = await dalController.graphQLClient.SendMutationAsync<dynamic>(request, default(System.Threading.CancellationToken));
 
-                // GraphQL errors do not clear durum, and md.deger stays unset in that case.
-                // Mutation userErrors arrive inside Data, so a caller must check deger for them.
+                // GraphQL errors are returned as durum false with their text. Mutation userErrors
+                // arrive inside Data, so a caller must check deger for them.
                 if (response.Errors != null)
                 {
                     string hata = "";
                     foreach (GraphQLError error in response.Errors)
                         hata += error.Message + "\n";
+                    md.deger = hata;
+                    return md;
                 }
                 else md.deger = response.Data?.productPublish;
                 md.durum = true;

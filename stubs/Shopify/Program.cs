@@ -195,7 +195,14 @@ namespace Shopify
 
         static string Text(Obj o, string key) => o.TryGetValue(key, out object v) ? v as string : null;
 
-        static Obj Find(IEnumerable<Obj> items, object id) => items.FirstOrDefault(o => Equals(o["id"], id));
+        /// <summary>
+        /// An id not in the "gid://" form is a GraphQL error, as on the store.
+        /// </summary>
+        static Obj Find(IEnumerable<Obj> items, object id)
+        {
+            if (id is string s && !s.StartsWith("gid://")) throw new Exception("Invalid global id '" + s + "'");
+            return items.FirstOrDefault(o => Equals(o["id"], id));
+        }
 
         static Obj Error(string field, string message) => new Obj { ["field"] = new List<object> { field }, ["message"] = message };
 

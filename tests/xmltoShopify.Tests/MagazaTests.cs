@@ -140,10 +140,13 @@ namespace xmltoShopify.Tests
             string id = await UrunOlustur("Eldiven");
 
             cs_metodDonen md = await dal.productPublishOnChannell(id);
+            cs_metodDonen hatali = await dal.productPublishOnChannell(id.Split('/').Last());
 
             Assert.True(md.durum, md.deger as string);
             Assert.Empty(((dynamic)md.deger).userErrors);
             Assert.Equal(Ortam.Magaza.Publications.Select(p => p["id"]), (List<object>)Urun(id)["publications"]);
+            Assert.False(hatali.durum);
+            Assert.Contains("Invalid global id", (string)hatali.deger);
         }
 
         [Fact]
