@@ -108,7 +108,7 @@ mutation productCreateMedia($productId: ID!, $media: [CreateMediaInput!]!) {
                         {
                             alt = _imageAltText,
                             mediaContentType = "IMAGE",
-                            originalSource = Uri.EscapeUriString(_imageUrl)
+                            originalSource = new Uri(_imageUrl).AbsoluteUri
                         }
                     }
                 }
