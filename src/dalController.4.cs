@@ -76,6 +76,9 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                 var errors = response.Data?.inventorySetQuantities?.userErrors;
 
                 string hata = "";
+                if (response.Errors != null)
+                    foreach (GraphQLError error in response.Errors)
+                        hata = hata + error.Message + "\n";
                 if (errors != null && errors.Count > 0)
                 {
                     foreach (var error in errors)
@@ -84,7 +87,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                     }
                 }
 
-                // A change the store rejects is reported as a failure with its userErrors text.
+                // A change the store rejects is reported as a failure with its errors' text.
                 md.durum = hata == ""; md.deger = md.durum ? null : hata;
                 return md;
             }

@@ -112,12 +112,16 @@ namespace xmltoShopify.Tests
             cs_metodDonen md = await dal.variantQuantitiesUpdateAsync(varyant, 9);
             dalController.csParametre.productLocationId = "gid://shopify/Location/999999";
             cs_metodDonen yanlis = await dal.variantQuantitiesUpdateAsync(varyant, 3);
+            dalController.csParametre.productLocationId = "";
+            cs_metodDonen bos = await dal.variantQuantitiesUpdateAsync(varyant, 3);
 
             Assert.True(md.durum, md.deger as string);
             var stok = (Obj)((Obj)Varyant(id, 0)["inventoryItem"])["available"];
             Assert.Equal(9L, stok[(string)Ortam.Magaza.Locations[0]["id"]]);
             Assert.False(yanlis.durum);
             Assert.Contains("location could not be found", (string)yanlis.deger);
+            Assert.False(bos.durum);
+            Assert.Contains("Invalid global id", (string)bos.deger);
             Assert.Single(stok);
         }
 
