@@ -115,6 +115,15 @@ mutation productCreateMedia($productId: ID!, $media: [CreateMediaInput!]!) {
             };
 
             GraphQL.GraphQLResponse<dynamic> uploadResponse = await graphQLClient.SendMutationAsync<dynamic>(request);
+            if (uploadResponse.Errors != null)
+            {
+                string hata = "";
+                foreach (GraphQLError error in uploadResponse.Errors)
+                    hata += error.Message + "\n";
+                md.durum = false;
+                md.deger = hata;
+                return md;
+            }
             dynamic errors = uploadResponse.Data?.productCreateMedia?.userErrors;
             
             if (errors != null && errors.Count > 0)

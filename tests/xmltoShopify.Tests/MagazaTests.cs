@@ -132,9 +132,12 @@ namespace xmltoShopify.Tests
 
             cs_metodDonen ilk = await dal.CheckAndUploadImageAsync(id, "bere.jpg", "http://127.0.0.1/resim/bere.jpg");
             cs_metodDonen ikinci = await dal.CheckAndUploadImageAsync(id, "bere.jpg", "http://127.0.0.1/resim/bere.jpg");
+            cs_metodDonen hatali = await dal.CheckAndUploadImageAsync(id.Split('/').Last(), "bere.jpg", "http://127.0.0.1/resim/bere.jpg");
 
             Assert.True(ilk.durum && !ilk.isKayitVar, ilk.deger as string);
             Assert.True(ikinci.durum && ikinci.isKayitVar);
+            Assert.False(hatali.durum);
+            Assert.Contains("Invalid global id", (string)hatali.deger);
             Assert.Single((List<object>)Urun(id)["media"]);
         }
 
