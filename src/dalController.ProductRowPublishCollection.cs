@@ -130,7 +130,7 @@ else
         /// Publishes a product to every publication returned by the first query. Only the first
         /// five publications are fetched, so later channels are not included.
         /// </summary>
-        public async Task<cs_metodDonen> productPublishOnChannell(string _productId)
+        public async Task<cs_metodDonen> productPublishOnChannels(string _productId)
         {
             cs_metodDonen md = new cs_metodDonen();
             GraphQLRequest request = new GraphQLRequest();
@@ -158,11 +158,11 @@ query{
                     md.deger = hata;
                     return md;
                 }
-                dynamic producPublications = new ExpandoObject();
+                dynamic productPublications = new ExpandoObject();
                 // If the response has no publications data, this is null and Select throws. The
                 // catch block then reports durum false.
                 IEnumerable<dynamic> listpublications = responsePublication.Data?.publications?.edges as IEnumerable<dynamic>;
-                producPublications = listpublications.Select(x => new { publicationId = x.node.id }).ToArray();
+                productPublications = listpublications.Select(x => new { publicationId = x.node.id }).ToArray();
 
                 request = new GraphQLRequest(@"
 mutation productPublish($input: ProductPublishInput!) {
@@ -186,7 +186,7 @@ mutation productPublish($input: ProductPublishInput!) {
                 dynamic input = new ExpandoObject();
                 dynamic variables = new ExpandoObject();
                 input.id = _productId;
-                input.productPublications = producPublications;
+                input.productPublications = productPublications;
                 variables.input = input;
                 request.Variables = variables;
                 GraphQLResponse<dynamic> response = await dalController.graphQLClient.SendMutationAsync<dynamic>(request, default(System.Threading.CancellationToken));
@@ -307,7 +307,7 @@ mutation collectionAddProducts($id: ID!, $productIds: [ID!]!) {
         /// Looks for a collection by title and returns the whole response in deger. durum is true
         /// whenever the request itself succeeds.
         /// </summary>
-        public async Task<cs_metodDonen> collectionExitsAsync(string _collectionTitle)
+        public async Task<cs_metodDonen> collectionExistsAsync(string _collectionTitle)
         {
             cs_metodDonen md = new cs_metodDonen();
             try

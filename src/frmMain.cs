@@ -184,8 +184,8 @@ namespace xmltoShopify
                 if ((hata = hataMesaji(await dal.variantQuantitiesUpdateAsync(satir.shopifyVaryantId, (int)satir.envanter))) != null) return hata;
                 if ((hata = hataMesaji(await dal.dalledor_shopify_urun_kaydetGuncelle(satir))) != null) return hata;
             }
-            if ((hata = hataMesaji(await dal.productPublishOnChannell(productId))) != null) return hata;
-            md = await dal.collectionExitsAsync(ilk.marka);
+            if ((hata = hataMesaji(await dal.productPublishOnChannels(productId))) != null) return hata;
+            md = await dal.collectionExistsAsync(ilk.marka);
             if ((hata = hataMesaji(md)) != null) return hata;
             string collectionId;
             if (md.isKayitVar)

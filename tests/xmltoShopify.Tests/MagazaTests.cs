@@ -146,8 +146,8 @@ namespace xmltoShopify.Tests
         {
             string id = await UrunOlustur("Eldiven");
 
-            cs_metodDonen md = await dal.productPublishOnChannell(id);
-            cs_metodDonen hatali = await dal.productPublishOnChannell(id.Split('/').Last());
+            cs_metodDonen md = await dal.productPublishOnChannels(id);
+            cs_metodDonen hatali = await dal.productPublishOnChannels(id.Split('/').Last());
 
             Assert.True(md.durum, md.deger as string);
             Assert.Empty(((dynamic)md.deger).userErrors);
@@ -161,9 +161,9 @@ namespace xmltoShopify.Tests
         {
             string id = await UrunOlustur("Kask");
 
-            cs_metodDonen yok = await dal.collectionExitsAsync("Atomic");
+            cs_metodDonen yok = await dal.collectionExistsAsync("Atomic");
             string koleksiyon = Ortam.Veri(await dal.collectionCreate("Atomic")).collectionCreate.collection.id;
-            cs_metodDonen bulunan = await dal.collectionExitsAsync("Atomic");
+            cs_metodDonen bulunan = await dal.collectionExistsAsync("Atomic");
             var ekle = Ortam.Veri(await dal.collectionAddProduct(id, koleksiyon)).collectionAddProducts;
 
             Assert.True(yok.durum && !yok.isKayitVar);
