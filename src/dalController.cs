@@ -268,13 +268,13 @@ productLocationId=@productLocationId
             }
         ";
 
-                var input = new ExpandoObject();
-                ((dynamic)input).title = _title;
-                ((dynamic)input).descriptionHtml = _descriptionHtml;
-                ((dynamic)input).handle = _handle;
-                ((dynamic)input).vendor = _marka;
-                ((dynamic)input).productType = _productType;
-                ((dynamic)input).tags = new List<string> { _marka, _productType };
+                dynamic input = new ExpandoObject();
+                input.title = _title;
+                input.descriptionHtml = _descriptionHtml;
+                input.handle = _handle;
+                input.vendor = _marka;
+                input.productType = _productType;
+                input.tags = new List<string> { _marka, _productType };
 
 
                 // Seçeneklerle Varyantlar Oluşturma
@@ -313,7 +313,7 @@ productLocationId=@productLocationId
 
                 
 
-                ((dynamic)input).productOptions = productOptions;
+                input.productOptions = productOptions;
 
                 dynamic variables = new ExpandoObject();
                 variables.input = input;
