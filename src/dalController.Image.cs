@@ -40,7 +40,7 @@ query getProductImages($productId: ID!) {
                 Variables = new { productId = _productId }
             };
 
-            GraphQL.GraphQLResponse<dynamic> queryResponse = await graphQLClient.SendQueryAsync<dynamic>(queryRequest);
+            GraphQLResponse<dynamic> queryResponse = await graphQLClient.SendQueryAsync<dynamic>(queryRequest);
             // The null-conditional chain leaves mediaEdges null when the product or its media is
             // missing, and the method then goes on to upload.
             dynamic mediaEdges = queryResponse.Data?.product?.media?.edges;
@@ -114,7 +114,7 @@ mutation productCreateMedia($productId: ID!, $media: [CreateMediaInput!]!) {
                 }
             };
 
-            GraphQL.GraphQLResponse<dynamic> uploadResponse = await graphQLClient.SendMutationAsync<dynamic>(request);
+            GraphQLResponse<dynamic> uploadResponse = await graphQLClient.SendMutationAsync<dynamic>(request);
             if (uploadResponse.Errors != null)
             {
                 string hata = "";

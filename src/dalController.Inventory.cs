@@ -19,14 +19,13 @@ namespace xmltoShopify
         public  async  Task<model.cs_metodDonen> variantQuantitiesUpdateAsync(string _varyantId, int _miktar)
         {
             model.cs_metodDonen md = new model.cs_metodDonen();
-            var request = new GraphQLRequest();
             try
             {
                 // The mutation needs the inventory item id rather than the variant id, so a lookup
                 // round trip comes first; a null result is passed on unchanged.
                 var inventoryItemId = await GetInventoryItemIdAsync(_varyantId);
                 var locationId = csParametre.productLocationId;
-                request = new GraphQLRequest
+                var request = new GraphQLRequest
                 {
                     Query = @"
 mutation InventorySet($input: InventorySetQuantitiesInput!) {

@@ -133,10 +133,9 @@ else
         public async Task<cs_metodDonen> productPublishOnChannels(string _productId)
         {
             cs_metodDonen md = new cs_metodDonen();
-            GraphQLRequest request = new GraphQLRequest();
             try
             {
-                request = new GraphQLRequest(@"
+                GraphQLRequest request = new GraphQLRequest(@"
 query{
 
   publications(first:5) {
@@ -149,7 +148,7 @@ query{
 }  
 
 ");
-                GraphQLResponse<dynamic> responsePublication = await dalController.graphQLClient.SendQueryAsync<dynamic>(request, default(System.Threading.CancellationToken));
+                GraphQLResponse<dynamic> responsePublication = await graphQLClient.SendQueryAsync<dynamic>(request);
                 if (responsePublication.Errors != null && responsePublication.Errors.Length != 0)
                 {
                     string hata = "";
@@ -158,11 +157,10 @@ query{
                     md.deger = hata;
                     return md;
                 }
-                dynamic productPublications = new ExpandoObject();
                 // If the response has no publications data, this is null and Select throws. The
                 // catch block then reports durum false.
                 IEnumerable<dynamic> listpublications = responsePublication.Data?.publications?.edges as IEnumerable<dynamic>;
-                productPublications = listpublications.Select(x => new { publicationId = x.node.id }).ToArray();
+                dynamic productPublications = listpublications.Select(x => new { publicationId = x.node.id }).ToArray();
 
                 request = new GraphQLRequest(@"
 mutation productPublish($input: ProductPublishInput!) {
@@ -189,7 +187,7 @@ mutation productPublish($input: ProductPublishInput!) {
                 input.productPublications = productPublications;
                 variables.input = input;
                 request.Variables = variables;
-                GraphQLResponse<dynamic> response = await dalController.graphQLClient.SendMutationAsync<dynamic>(request, default(System.Threading.CancellationToken));
+                GraphQLResponse<dynamic> response = await graphQLClient.SendMutationAsync<dynamic>(request);
 
                 // GraphQL errors are returned as durum false with their text. Mutation userErrors
                 // arrive inside Data, so a caller must check deger for them.
@@ -248,7 +246,7 @@ mutation CollectionCreate($input: CollectionInput!) {
                     Query = query,
                     Variables = variables
                 };
-                GraphQLResponse<dynamic> response = await dalController.graphQLClient.SendMutationAsync<dynamic>(request, default(System.Threading.CancellationToken));
+                GraphQLResponse<dynamic> response = await graphQLClient.SendMutationAsync<dynamic>(request);
                 md.durum = true;
                 md.deger = response;
                 return md;
@@ -293,7 +291,7 @@ mutation collectionAddProducts($id: ID!, $productIds: [ID!]!) {
                     Query = query,
                     Variables = variables
                 };
-                GraphQLResponse<dynamic> response = await dalController.graphQLClient.SendMutationAsync<dynamic>(request, default(System.Threading.CancellationToken));
+                GraphQLResponse<dynamic> response = await graphQLClient.SendMutationAsync<dynamic>(request);
                 md.durum = true;
                 md.deger = response;
                 return md;
@@ -330,7 +328,7 @@ query($searchQuery: String!) {
                 // Uses the store's search syntax "title:<name>" with first: 1, so at most one
                 // match comes back.
                 request.Variables = new { searchQuery = "title:" + _collectionTitle + " " };
-                GraphQLResponse<dynamic> response = await dalController.graphQLClient.SendQueryAsync<dynamic>(request, default(System.Threading.CancellationToken));
+                GraphQLResponse<dynamic> response = await graphQLClient.SendQueryAsync<dynamic>(request);
                 // If Data or collections is null, the comparison is null == 0, which is false.
                 // That case is reported as isKayitVar true.
                 if (response.Data?.collections?.edges.Count == 0)
